@@ -1815,3 +1815,198 @@ public sealed class AdbTransport : IDisposable
             : base(message) { NeedsCrashLog = needsCrashLog; }
     }
 }
+
+/// <summary>
+/// The unit answered FAIL to a transfer. RetryableTransfer never retries it.
+/// </summary>
+public sealed class AdbTransferRejectedException : IOException
+{
+    public AdbTransferRejectedException(string message) : base(message) { }
+}
+
+/// <summary>
+/// A client of the ADB host protocol on the private server: host:transport, then the sync service (SEND, RECV,
+/// QUIT). The timeout bounds every socket read and write.
+/// </summary>
+sealed class AdbSyncTransfer
+{
+    const int Chunk = 64 * 1024;
+    readonly int serverPort;
+    readonly string serial;
+    readonly int timeoutMs;
+
+    public AdbSyncTransfer(int serverPort, string serial, int timeoutMs)
+    {
+        this.serverPort = serverPort;
+        this.serial = serial;
+        this.timeoutMs = timeoutMs;
+    }
+
+    TcpClient Open()
+    {
+        var client = new TcpClient { ReceiveTimeout = timeoutMs, SendTimeout = timeoutMs };
+        try
+        {
+            if (!client.ConnectAsync(IPAddress.Loopback, serverPort).Wait(timeoutMs))
+                throw new TimeoutException("ADB-сервер не ответил вовремя.");
+            var stream = client.GetStream();
+            Request(stream, "host:transport:" + serial);
+            Request(stream, "sync:");
+            return client;
+        }
+        catch { client.Dispose(); throw; }
+    }
+
+    /// <summary>
+    /// A host request is prefixed by its length in four hex digits and answered OKAY or FAIL with a message.
+    /// </summary>
+    static void Request(NetworkStream stream, string request)
+    {
+        byte[] body = Encoding.UTF8.GetBytes(request);
+        stream.Write(Encoding.ASCII.GetBytes(body.Length.ToString("x4")));
+        stream.Write(body);
+        string status = Encoding.ASCII.GetString(ReadExactly(stream, 4));
+        if (status == "OKAY") return;
+        if (status != "FAIL") throw new IOException("ADB-сервер вернул неизвестный ответ: " + status);
+        int length = Convert.ToInt32(Encoding.ASCII.GetString(ReadExactly(stream, 4)), 16);
+        throw new IOException("ADB-сервер отказал: " + Encoding.UTF8.GetString(ReadExactly(stream, length)));
+    }
+
+    static byte[] ReadExactly(NetworkStream stream, int count)
+    {
+        var buffer = new byte[count];
+        stream.ReadExactly(buffer, 0, count);
+        return buffer;
+    }
+
+    static void Send(NetworkStream stream, string id, byte[] data, int length)
+    {
+        var header = new byte[8];
+        Encoding.ASCII.GetBytes(id, 0, 4, header, 0);
+        BitConverter.TryWriteBytes(header.AsSpan(4), length);
+        stream.Write(header);
+        if (length > 0) stream.Write(data, 0, length);
+    }
+
+    static (string Id, int Length) Header(NetworkStream stream)
+    {
+        byte[] header = ReadExactly(stream, 8);
+        return (Encoding.ASCII.GetString(header, 0, 4), BitConverter.ToInt32(header, 4));
+    }
+
+    static AdbTransferRejectedException Rejected(NetworkStream stream, int length)
+        => new("ГУ отклонила передачу: " + Encoding.UTF8.GetString(ReadExactly(stream, length)));
+
+    public void Push(string local, string remote, Action<long, long> progress)
+    {
+        using var client = Open();
+        var stream = client.GetStream();
+        byte[] target = Encoding.UTF8.GetBytes(remote + ",33188");
+        Send(stream, "SEND", target, target.Length);
+        using (var input = File.OpenRead(local))
+        {
+            long total = input.Length, sent = 0;
+            var buffer = new byte[Chunk];
+            for (int read; (read = input.Read(buffer, 0, buffer.Length)) > 0;)
+            {
+                Send(stream, "DATA", buffer, read);
+                sent += read;
+                progress?.Invoke(sent, total);
+            }
+        }
+        Send(stream, "DONE", [], (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var (id, length) = Header(stream);
+        if (id == "FAIL") throw Rejected(stream, length);
+        if (id != "OKAY") throw new IOException("ГУ не подтвердила приём файла.");
+        Send(stream, "QUIT", [], 0);
+    }
+
+    /// <summary>
+    /// Writes exactly expectedBytes to local or throws. An exception from the progress callback propagates.
+    /// </summary>
+    public void Pull(string remote, string local, long expectedBytes, Action<long, long>? progress)
+    {
+        using var client = Open();
+        var stream = client.GetStream();
+        byte[] source = Encoding.UTF8.GetBytes(remote);
+        Send(stream, "RECV", source, source.Length);
+        long received = 0;
+        using (var output = new FileStream(local, FileMode.CreateNew, FileAccess.Write))
+            while (true)
+            {
+                var (id, length) = Header(stream);
+                if (id == "DONE") break;
+                if (id == "FAIL") throw Rejected(stream, length);
+                if (id != "DATA" || length < 0 || length > Chunk || received + length > expectedBytes)
+                    throw new IOException("Некорректный ответ ГУ при скачивании файла.");
+                output.Write(ReadExactly(stream, length));
+                received += length;
+                progress?.Invoke(received, expectedBytes);
+            }
+        if (received != expectedBytes)
+            throw new IOException("Размер скачанного файла не совпал: " + received + " из " + expectedBytes + " байт.");
+        Send(stream, "QUIT", [], 0);
+    }
+}
+
+/// <summary>
+/// Removes a stage on the unit before any backup exists, but only the files this run uploaded, each checked by its
+/// SHA-256 with the helper in the stage. Every value goes into the shell through AdbTransport.ShellQuote.
+/// </summary>
+static class EarlyStageCleanup
+{
+    static string Q(string value) => AdbTransport.ShellQuote(value);
+
+    const string Hash = "CLASSPATH=\"$stage/WeltInstallerHelper.jar\" app_process / WeltInstallerHelper hash";
+
+    /// <summary>
+    /// Model, fingerprint, UID 0 and an owned stage that is a real directory, checked in the current shell.
+    /// </summary>
+    static string Owned(string stage, string owner, string fingerprint, string model) =>
+        "stage=" + Q(stage) + "; [ \"$(getprop ro.product.model)\" = " + Q(model) + " ] && " +
+        "[ \"$(getprop ro.build.fingerprint)\" = " + Q(fingerprint) + " ] && [ \"$(id -u)\" = 0 ] && " +
+        "[ -d \"$stage\" ] && [ ! -L \"$stage\" ] && [ -f \"$stage/.client-owner\" ] && " +
+        "[ ! -L \"$stage/.client-owner\" ] && [ \"$(cat \"$stage/.client-owner\")\" = " + Q(owner) + " ]";
+
+    public static string PrepareCommand(string stage, string owner, string fingerprint, string model, string script) =>
+        "( " + Owned(stage, owner, fingerprint, model) + " && [ ! -e \"$stage\"/" + Q(script) + " ] && " +
+        "[ ! -L \"$stage\"/" + Q(script) + " ] && echo WELT_EARLY_CLEANUP_READY ) || echo 'WELT_STAGE_PRESERVED prepare'";
+
+    /// <summary>
+    /// The launch script: required files must be plain files with their hash, optional ones absent or with their
+    /// hash. Only then exactly these files, the owner file and the script go, and the emptied folders with rmdir.
+    /// </summary>
+    public static string Command(string stage, string owner, string fingerprint, string model,
+        Dictionary<string, string> required, Dictionary<string, string> optional, string script)
+    {
+        var text = new StringBuilder("#!/system/bin/sh\n");
+        text.Append("preserve() { echo \"WELT_STAGE_PRESERVED $1\"; exit 0; }\n");
+        text.Append(Owned(stage, owner, fingerprint, model) + " || preserve identity\n");
+        text.Append("check() { f=$1; want=$2; [ -f \"$stage/$f\" ] && [ ! -L \"$stage/$f\" ] && " +
+            "h=$(" + Hash + " \"$stage/$f\") && set -- $h && [ \"$1\" = \"$want\" ]; }\n");
+        text.Append("absent() { [ ! -e \"$stage/$1\" ] && [ ! -L \"$stage/$1\" ]; }\n");
+        foreach (var pair in required)
+            text.Append("check " + Q(pair.Key) + " " + Q(pair.Value) + " || preserve " + Q("required " + pair.Key) + "\n");
+        foreach (var pair in optional)
+            text.Append("absent " + Q(pair.Key) + " || check " + Q(pair.Key) + " " + Q(pair.Value) +
+                " || preserve " + Q("optional " + pair.Key) + "\n");
+        text.Append("rm -f");
+        foreach (var name in required.Keys.Concat(optional.Keys).Append(".client-owner").Append(script))
+            text.Append(" \"$stage\"/" + Q(name));
+        text.Append(" || preserve remove\n");
+        var folders = required.Keys.Concat(optional.Keys).Select(name => Path.GetDirectoryName(name)!.Replace('\\', '/'))
+            .Where(folder => folder.Length > 0).Distinct(StringComparer.Ordinal).OrderByDescending(folder => folder.Length);
+        foreach (var folder in folders)
+            text.Append("[ ! -d \"$stage\"/" + Q(folder) + " ] || rmdir \"$stage\"/" + Q(folder) + " || preserve folders\n");
+        text.Append("rmdir \"$stage\" || preserve stage\necho WELT_EARLY_STAGE_REMOVED\n");
+        return text.ToString();
+    }
+
+    public static string RunCommand(string stage, string owner, string fingerprint, string model, string script,
+        string launchHash, string helperHash) =>
+        "( " + Owned(stage, owner, fingerprint, model) + " && launch=\"$stage\"/" + Q(script) + " && " +
+        "[ -f \"$launch\" ] && [ ! -L \"$launch\" ] && [ ! -L \"$stage/WeltInstallerHelper.jar\" ] && " +
+        "h=$(" + Hash + " \"$stage/WeltInstallerHelper.jar\") && set -- $h && [ \"$1\" = " + Q(helperHash) + " ] && " +
+        "h=$(" + Hash + " \"$launch\") && set -- $h && [ \"$1\" = " + Q(launchHash) + " ] ) && " +
+        "sh " + Q(stage + "/" + script) + " || echo 'WELT_STAGE_PRESERVED run'";
+}

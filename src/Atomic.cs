@@ -158,7 +158,7 @@ public static class SessionLog
 
 public sealed class TelemetryReport
 {
-    private const string Endpoint = "https://installer-reports.example/cgi-bin/installer-report.cgi";
+    private static string Endpoint => Environment.GetEnvironmentVariable("WELT_REPORT_ENDPOINT") is { Length: > 0 } endpoint ? endpoint : "https://installer-reports.example/cgi-bin/installer-report.cgi";
     /// <summary>
     /// IncludeFields makes objects that expose data as public fields serialize their values too.
     /// </summary>

@@ -4,7 +4,10 @@ public static class BuildInfo
 {
     public const string Version = "0.6.0";
     /// <summary>
-    /// A 64-character lowercase hex SHA-256 digest.
+    /// A 64-character lowercase hex SHA-256 digest of payload-bundle.zip, which the build packs and passes in as
+    /// assembly metadata.
     /// </summary>
-    public const string BundleSha256 = "fe092259c5c85fce9660b9891f773f05057e7376212910713f209581fc6dd49d";
+    public static readonly string BundleSha256 = typeof(BuildInfo).Assembly
+        .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+        .Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "BundleSha256")?.Value ?? "";
 }

@@ -83,6 +83,25 @@ sealed class InstallationOptions
     internal readonly bool CleanDataLocalTmp;
     internal readonly bool SkipBackup;
 
+    internal InstallationOptions(string[] selected)
+    {
+        var chosen = new HashSet<string>(StringComparer.Ordinal);
+        foreach (string id in selected ?? [])
+            if (!ComponentNames.InstallOptionIds.Contains(id) || !chosen.Add(id))
+                throw new ArgumentException("Некорректный набор компонентов: " + id);
+        CleanDataLocalTmp = chosen.Contains(ComponentNames.CleanTmpId);
+        SkipBackup = chosen.Contains(ComponentNames.SkipBackupId);
+        Components = ComponentNames.OptionalIds.Where(chosen.Contains).ToArray();
+        if (chosen.Contains("my-apps") && chosen.Contains("adb-autostart"))
+            throw new ArgumentException(ComponentNames.MyAppsFlashConflict);
+        if (SkipBackup && chosen.Contains("adb-autostart"))
+            throw new ArgumentException(ComponentNames.SkipBackupConflict);
+        if (SkipBackup && chosen.Contains("whitelist"))
+            throw new ArgumentException("Для изменения разрешения установки приложений включите создание копии. Снимите галочку «Не делать резервную копию».");
+        if (Components.Length == 0 && !CleanDataLocalTmp)
+            throw new ArgumentException("Выберите хотя бы один компонент или очистку /data/local/tmp.");
+    }
+
     internal string[] ReportSteps()
     {
         // clean-tmp is listed first when it is chosen.

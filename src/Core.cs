@@ -48,7 +48,7 @@ public sealed class Bundle : IDisposable
     /// Opens the bundled payload and checks it against the fixed expected hash before anything is
     /// unpacked.
     /// </summary>
-    public Bundle(Action<string>? progress) : this(OpenPayload(), "fe092259c5c85fce9660b9891f773f05057e7376212910713f209581fc6dd49d", null, progress) { }
+    public Bundle(Action<string>? progress) : this(OpenPayload(), BuildInfo.BundleSha256, null, progress) { }
 
     public Bundle(Stream payload, string expectedHash, string? parent, Action<string>? progress)
     {
@@ -332,9 +332,7 @@ public static class CoreCli
             else
             {
                 var result = RecoveryService.Restore(directory, expectedIp, Console.WriteLine, null);
-                Console.WriteLine(result.ManualRebootRequired
-                    ? "Состояние возвращено на диск. Перезагрузите ГУ вручную."
-                    : "Возврат завершён. Проверьте интерфейс и функции ГУ.");
+                Console.WriteLine(RestoreOutcome(result));
             }
         }
         catch (Exception exception)
@@ -347,6 +345,10 @@ public static class CoreCli
         finally { SessionLog.Close(); }
         return true;
     }
+
+    internal static string RestoreOutcome(InstallResult result) => result.ManualRebootRequired
+        ? "Состояние возвращено на диск. Перезагрузите ГУ вручную."
+        : "Возврат завершён. Проверьте интерфейс и функции ГУ.";
 }
 
 public sealed class InstallResult

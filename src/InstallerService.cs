@@ -172,3 +172,27 @@ public sealed class InstallerService : IDisposable
     public InstallResult Restore(string directory,string ip)=>RecoveryService.Restore(directory,ip,Log,progress);
     public void Dispose()=>Transport.Dispose();
 }
+
+/// <summary>
+/// Finds a space failure anywhere in the exception chain: the computer's (LocalStorage) or the unit's, which the
+/// payload's plan step reports as "WELT_NO_SPACE path=… required=… available=…".
+/// </summary>
+static class InstallSpaceFailure
+{
+    public static string? Description(Exception? error)
+    {
+        for (int depth = 0; error != null && depth < 32; depth++, error = error.InnerException)
+        {
+            string message = error.Message ?? "";
+            if (message.Contains("Недостаточно места на компьютере")) return ProcessFailure.Summary(error);
+            var unit = System.Text.RegularExpressions.Regex.Match(message,
+                @"(?m)^WELT_NO_SPACE path=(\S+) required=([0-9]+) available=([0-9]+)\r?$");
+            if (unit.Success)
+                return "Недостаточно места на ГУ в " + unit.Groups[1].Value + ": нужно " +
+                    Math.Ceiling(double.Parse(unit.Groups[2].Value) / 1048576).ToString("0") + " МиБ; доступно " +
+                    Math.Floor(double.Parse(unit.Groups[3].Value) / 1048576).ToString("0") +
+                    " МиБ. Освободите место на ГУ и повторите установку.";
+        }
+        return null;
+    }
+}

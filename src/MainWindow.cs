@@ -16,7 +16,7 @@ public sealed class MainWindow : Window
     readonly TextBlock identity = new() { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
     readonly TextBlock status = new() { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
     readonly ProgressBar progress = new() { Minimum = 0, Maximum = 1, Height = 8 };
-    readonly TextBox journal = new() { IsReadOnly = true, AcceptsReturn = true, Height = 220, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+    readonly TextBox journal = new() { IsReadOnly = true, AcceptsReturn = true, Height = 200, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
     readonly ComboBox zones = new() { MinWidth = 240 };
     readonly Dictionary<string, CheckBox> choices = new(StringComparer.Ordinal);
     readonly ListBox volumes = new() { Height = 80 };
@@ -71,9 +71,9 @@ public sealed class MainWindow : Window
         console.Click += (_, _) => new RootConsoleWindow(Resources(), address.Text ?? "").Show(this);
         buttons.Add(console);
         page.Children.Add(console);
-        page.Children.Add(Heading("Журнал"));
-        page.Children.Add(journal);
-        Content = new ScrollViewer { Content = page };
+        var log = new StackPanel { Margin = new Thickness(16, 0, 16, 16), Spacing = 6, Children = { Heading("Журнал"), journal } };
+        DockPanel.SetDock(log, Dock.Bottom);
+        Content = new DockPanel { Children = { log, new ScrollViewer { Content = page } } };
         Opened += (_, _) => Start(() => Task.Run(ListVolumes));
         Closed += (_, _) =>
         {

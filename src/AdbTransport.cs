@@ -1879,13 +1879,16 @@ sealed class AdbSyncTransfer
         return buffer;
     }
 
+    /// <summary>
+    /// A sync request: four letters, a little-endian number (the data length, or DONE's mtime) and the data.
+    /// </summary>
     static void Send(NetworkStream stream, string id, byte[] data, int length)
     {
         var header = new byte[8];
         Encoding.ASCII.GetBytes(id, 0, 4, header, 0);
         BitConverter.TryWriteBytes(header.AsSpan(4), length);
         stream.Write(header);
-        if (length > 0) stream.Write(data, 0, length);
+        if (data.Length > 0) stream.Write(data, 0, length);
     }
 
     static (string Id, int Length) Header(NetworkStream stream)

@@ -236,7 +236,7 @@ public sealed class MainWindow : Window
     {
         Resources();
         var list = MacVolume.List();
-        Dispatcher.UIThread.Post(() => { volumes.ItemsSource = list; volumes.SelectedItem = list.FirstOrDefault(); });
+        Dispatcher.UIThread.Post(() => volumes.ItemsSource = list);
     }
 
     async Task CopyToStick()

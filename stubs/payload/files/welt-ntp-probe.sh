@@ -1,0 +1,3 @@
+#!/system/bin/sh
+# WELT payload placeholder: NTP probe
+echo ntp-probe

@@ -1,0 +1,3 @@
+#!/system/bin/sh
+# WELT payload placeholder: NTP time sync script
+echo ntp-sync

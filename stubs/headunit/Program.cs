@@ -51,7 +51,8 @@ static class Program
     internal static void Log(string text) =>
         Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " " + text);
 
-    /// <summary>Starts `chroot Root /system/bin/sh -c cmd` with the device environment.</summary>
+    /// <summary>Starts `chroot Root /system/bin/sh -c cmd` with the device environment (and SIGPIPE back at its
+    /// default, which the .NET host ignores).</summary>
     internal static Process StartDevice(string command, bool mergeStderr)
     {
         var psi = new ProcessStartInfo("/bin/sh") {
@@ -59,7 +60,7 @@ static class Program
             RedirectStandardInput = true, RedirectStandardOutput = true
         };
         foreach (string a in new[] { "-c", mergeStderr ? "exec \"$@\" 2>&1" : "exec \"$@\"", "sh",
-                     "/usr/sbin/chroot", Root, "/system/bin/sh", "-c", command })
+                     "/usr/bin/env", "--default-signal=PIPE", "/usr/sbin/chroot", Root, "/system/bin/sh", "-c", command })
             psi.ArgumentList.Add(a);
         psi.Environment.Clear();
         psi.Environment["PATH"] = "/system/bin:/system/xbin";

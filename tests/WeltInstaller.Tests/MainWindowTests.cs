@@ -23,7 +23,7 @@ public class MainWindowTests
         var connect = controls.OfType<Button>().Single(button => button.Content as string == "Подключить");
         var copy = controls.OfType<Button>().Single(button => (button.Content as string ?? "").StartsWith("Скопировать"));
         Pump(() => connect.IsEnabled && copy.Content as string != "Скопировать установочные файлы");
-        controls.OfType<TextBox>().First().Text = "127.0.0.1";
+        controls.OfType<TextBox>().Single(box => box.Watermark == "192.168.1.10").Text = "127.0.0.1";
         connect.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Pump(() => controls.OfType<TextBlock>().Any(text => text.Text == "Ошибка: Это не адрес доступной по сети ГУ."));
         window.Close();

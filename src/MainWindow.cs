@@ -326,7 +326,11 @@ sealed class RootConsoleWindow : Window
         });
     }
 
-    void Append(string text) => output.Text += text.TrimEnd() + Environment.NewLine;
+    void Append(string text)
+    {
+        output.Text += text.TrimEnd() + Environment.NewLine;
+        output.CaretIndex = output.Text.Length;
+    }
 
     async Task Execute()
     {

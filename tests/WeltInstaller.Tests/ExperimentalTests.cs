@@ -15,18 +15,11 @@ public sealed class ExperimentalTests
 
     static readonly Action<string> Quiet = _ => { };
 
-    static InstallerService Connect(Bundle bundle)
-    {
-        var service = new InstallerService(bundle, Quiet, null);
-        service.Connect(Unit.Address);
-        return service;
-    }
-
     [Fact]
     public void ApplyThenRestoreBringsThePartitionsBack()
     {
         using var bundle = new Bundle(null);
-        using var service = Connect(bundle);
+        using var service = InstallTests.Connect(bundle, []);
         string original = PartitionHashes();
         var apply = new ExperimentalPatch(service.Transport, bundle, Quiet, Quiet, "bootmonitor");
         try
@@ -79,7 +72,7 @@ public sealed class ExperimentalTests
             }
 
             using var bundle = new Bundle(null);
-            using var service = Connect(bundle);
+            using var service = InstallTests.Connect(bundle, []);
             string partitions = PartitionHashes();
             var patch = new ExperimentalPatch(service.Transport, bundle, Quiet, Quiet, "recovery");
             var error = Assert.Throws<IOException>(() => patch.Restore(folder));

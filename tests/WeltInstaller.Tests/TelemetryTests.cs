@@ -80,8 +80,7 @@ public class TelemetryTests
         try
         {
             using var bundle = new Bundle(null);
-            using var service = new InstallerService(bundle, null, null);
-            service.Connect(Unit.Address);
+            using var service = InstallTests.Connect(bundle, []);
             service.Install(new[] { "skip-backup", "locale" }, true);
             return SessionLog.DirectoryPath!;
         }

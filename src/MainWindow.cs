@@ -315,7 +315,9 @@ sealed class RootConsoleWindow : Window
         Title = "Консоль root"; Width = 640; SizeToContent = SizeToContent.Height;
         connection = new AdbRootConsole(bundle, line => Dispatcher.UIThread.Post(() => Append(line)));
         run.Click += async (_, _) => await Execute();
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { command, run } };
+        // The box takes the width left beside «Выполнить», so a long command scrolls inside it.
+        var row = new DockPanel { HorizontalSpacing = 8, Children = { run, command } };
+        DockPanel.SetDock(run, Dock.Right);
         Content = new StackPanel { Margin = new Thickness(16), Spacing = 8, Children = { row, output } };
         Closed += (_, _) => connection.Dispose();
         Opened += async (_, _) => await Attempt(() =>

@@ -15,7 +15,7 @@ public sealed class DeviceIdentity
         // Rejects the placeholder serials "unknown" and "null", and any character outside letters,
         // digits, dot, underscore and hyphen.
         if (string.IsNullOrWhiteSpace(serial) || serial == "unknown" || serial == "null" ||
-            !Regex.IsMatch(serial, @"^[A-Za-z0-9._-]+$") || string.IsNullOrWhiteSpace(fingerprint) ||
+            !Regex.IsMatch(serial, @"^[A-Za-z0-9._-]+\z") || string.IsNullOrWhiteSpace(fingerprint) ||
             string.IsNullOrWhiteSpace(model))
             throw new InvalidOperationException("ГУ не сообщила серийный номер, модель или fingerprint. Без проверяемого идентификатора установка и создание восстановления запрещены.");
     }

@@ -46,7 +46,7 @@ public static class SessionLog
                 FileOptions.WriteThrough);
             Bundle.PrivateMode(FilePath, false);
             writer = new StreamWriter(primary, new UTF8Encoding(false)) { AutoFlush = true };
-            Write("WELT Installer 0.6.0; macOS; журнал: " + FilePath);
+            Write("WELT Installer " + BuildInfo.Version + "; macOS; журнал: " + FilePath);
         }
     }
 
@@ -179,7 +179,7 @@ public sealed class TelemetryReport
         {
             ["schemaVersion"] = 1,
             ["reportId"] = Guid.NewGuid().ToString("D"),
-            ["appVersion"] = "0.6.0",
+            ["appVersion"] = BuildInfo.Version,
             ["platform"] = "macos",
             ["createdAt"] = DateTimeOffset.UtcNow.ToString("o"),
             ["consent"] = true,

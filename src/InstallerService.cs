@@ -60,7 +60,7 @@ public sealed class InstallerService : IDisposable
         TelemetryReport? report = sendTelemetry ? new TelemetryReport(options.ReportSteps(), Log, timeZone, options.CleanDataLocalTmp, options.SkipBackup) : null;
         try
         {
-            Log("INSTALL BEGIN v0.6.0 platform=macos selected=" + string.Join(",", options.ReportSteps()) + " skipBackup=" + options.SkipBackup);
+            Log("INSTALL BEGIN v" + BuildInfo.Version + " platform=macos selected=" + string.Join(",", options.ReportSteps()) + " skipBackup=" + options.SkipBackup);
             Next("Проверка выбранной ГУ и системных прав"); Transport.VerifyIdentity();Transport.EnsureRoot();
             if (options.CleanDataLocalTmp)
             {

@@ -392,7 +392,7 @@ public sealed class AdbTransport : IDisposable
             double rate = bytes / 1024d / Math.Max(0.001, sw.Elapsed.TotalSeconds);
             string text = string.Format(
                 "{0} · {1:0.0} / {2:0.0} МБ · {3:0} КБ/с · попытка {4}/{5}",
-                title, bytes / 1048576d, total / 1048576d, rate, attempt, 3);
+                title, bytes / 1048576d, total / 1048576d, rate, attempt, TransferAttempts);
             if (Activity != null) Activity(text);
             if (now - lastLog >= 10000 || bytes == total)
             {

@@ -104,7 +104,7 @@ public sealed class Bundle : IDisposable
                     total = checked(total + entry.Length);
                 }
                 // Adds 16 MiB headroom, so 100 MiB of entries requires 116 MiB free.
-                LocalStorage.RequireSpace(Root, checked(total + 16L * 1024 * 1024),
+                LocalStorage.RequireSpace(Root, checked(total + LocalStorage.ReserveBytes),
                     "распаковка ресурсов", progress);
                 var extracted = new List<string>();
                 foreach (var entry in zip.Entries)

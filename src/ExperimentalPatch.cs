@@ -173,7 +173,7 @@ namespace WeltInstaller {
                     progress(step = "Проверка прошивки и резервное копирование на ГУ");
                     backupFiles = ParsePrepare(Invoke("prepare", null), kind, out acknowledgement);
                     progress(step = "Скачивание и проверка резервной копии на компьютере");
-                    LocalStorage.RequireSpace(BackupDirectory, backupFiles.Sum(entry => entry.Size) + 16L * MiB,
+                    LocalStorage.RequireSpace(BackupDirectory, backupFiles.Sum(entry => entry.Size) + LocalStorage.ReserveBytes,
                         "скачивание копии " + Title, log);
                     // The index is pulled first and each entry is compared by size and hash with
                     // the unit's own listing. Only then are the files pulled, so a mismatched

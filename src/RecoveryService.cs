@@ -127,7 +127,7 @@ public static class RecoveryService
                 }
                 if (!booted) throw new IOException("Возврат выполнен, но новая загрузка не подтверждена. Не повторяйте запись до проверки ГУ.");
                 VerifyDevice(); adb.EnsureRoot();
-                if (File.ReadAllText(Local(directory, "restore.sh")).Contains("# WELT_POSTBOOT_CLEANUP_V1"))
+                if (File.ReadAllText(Local(directory, "restore.sh")).Contains(RebootSafety.CleanupFeature))
                 {
                     var cleanup = adb.Shell("sh " + q(remoteScript) + " postboot-cleanup", 300000); L(cleanup);
                     if (!Regex.IsMatch(cleanup, "(?m)^WELT_OK_POSTBOOT_CLEANUP\\r?$")) throw new IOException("Очистка после возврата не подтверждена.");

@@ -1958,7 +1958,7 @@ sealed class AdbSyncTransfer
 /// </summary>
 static class EarlyStageCleanup
 {
-    static string Q(string value) => AdbTransport.ShellQuote(value);
+    static string Quote(string value) => AdbTransport.ShellQuote(value);
 
     const string Hash = "CLASSPATH=\"$stage/WeltInstallerHelper.jar\" app_process / WeltInstallerHelper hash";
 
@@ -1966,14 +1966,14 @@ static class EarlyStageCleanup
     /// Model, fingerprint, UID 0 and an owned stage that is a real directory, checked in the current shell.
     /// </summary>
     static string Owned(string stage, string owner, string fingerprint, string model) =>
-        "stage=" + Q(stage) + "; [ \"$(getprop ro.product.model)\" = " + Q(model) + " ] && " +
-        "[ \"$(getprop ro.build.fingerprint)\" = " + Q(fingerprint) + " ] && [ \"$(id -u)\" = 0 ] && " +
+        "stage=" + Quote(stage) + "; [ \"$(getprop ro.product.model)\" = " + Quote(model) + " ] && " +
+        "[ \"$(getprop ro.build.fingerprint)\" = " + Quote(fingerprint) + " ] && [ \"$(id -u)\" = 0 ] && " +
         "[ -d \"$stage\" ] && [ ! -L \"$stage\" ] && [ -f \"$stage/.client-owner\" ] && " +
-        "[ ! -L \"$stage/.client-owner\" ] && [ \"$(cat \"$stage/.client-owner\")\" = " + Q(owner) + " ]";
+        "[ ! -L \"$stage/.client-owner\" ] && [ \"$(cat \"$stage/.client-owner\")\" = " + Quote(owner) + " ]";
 
     public static string PrepareCommand(string stage, string owner, string fingerprint, string model, string script) =>
-        "( " + Owned(stage, owner, fingerprint, model) + " && [ ! -e \"$stage\"/" + Q(script) + " ] && " +
-        "[ ! -L \"$stage\"/" + Q(script) + " ] && echo WELT_EARLY_CLEANUP_READY ) || echo 'WELT_STAGE_PRESERVED prepare'";
+        "( " + Owned(stage, owner, fingerprint, model) + " && [ ! -e \"$stage\"/" + Quote(script) + " ] && " +
+        "[ ! -L \"$stage\"/" + Quote(script) + " ] && echo WELT_EARLY_CLEANUP_READY ) || echo 'WELT_STAGE_PRESERVED prepare'";
 
     /// <summary>
     /// The launch script: required files must be plain files with their hash, optional ones absent or with their
@@ -1989,27 +1989,27 @@ static class EarlyStageCleanup
             "h=$(" + Hash + " \"$stage/$f\") && set -- $h && [ \"$1\" = \"$want\" ]; }\n");
         text.Append("absent() { [ ! -e \"$stage/$1\" ] && [ ! -L \"$stage/$1\" ]; }\n");
         foreach (var pair in required)
-            text.Append("check " + Q(pair.Key) + " " + Q(pair.Value) + " || preserve " + Q("required " + pair.Key) + "\n");
+            text.Append("check " + Quote(pair.Key) + " " + Quote(pair.Value) + " || preserve " + Quote("required " + pair.Key) + "\n");
         foreach (var pair in optional)
-            text.Append("absent " + Q(pair.Key) + " || check " + Q(pair.Key) + " " + Q(pair.Value) +
-                " || preserve " + Q("optional " + pair.Key) + "\n");
+            text.Append("absent " + Quote(pair.Key) + " || check " + Quote(pair.Key) + " " + Quote(pair.Value) +
+                " || preserve " + Quote("optional " + pair.Key) + "\n");
         text.Append("rm -f");
         foreach (var name in required.Keys.Concat(optional.Keys).Append(".client-owner").Append(script))
-            text.Append(" \"$stage\"/" + Q(name));
+            text.Append(" \"$stage\"/" + Quote(name));
         text.Append(" || preserve remove\n");
         var folders = required.Keys.Concat(optional.Keys).Select(name => Path.GetDirectoryName(name)!.Replace('\\', '/'))
             .Where(folder => folder.Length > 0).Distinct(StringComparer.Ordinal).OrderByDescending(folder => folder.Length);
         foreach (var folder in folders)
-            text.Append("[ ! -d \"$stage\"/" + Q(folder) + " ] || rmdir \"$stage\"/" + Q(folder) + " || preserve folders\n");
+            text.Append("[ ! -d \"$stage\"/" + Quote(folder) + " ] || rmdir \"$stage\"/" + Quote(folder) + " || preserve folders\n");
         text.Append("rmdir \"$stage\" || preserve stage\necho WELT_EARLY_STAGE_REMOVED\n");
         return text.ToString();
     }
 
     public static string RunCommand(string stage, string owner, string fingerprint, string model, string script,
         string launchHash, string helperHash) =>
-        "( " + Owned(stage, owner, fingerprint, model) + " && launch=\"$stage\"/" + Q(script) + " && " +
+        "( " + Owned(stage, owner, fingerprint, model) + " && launch=\"$stage\"/" + Quote(script) + " && " +
         "[ -f \"$launch\" ] && [ ! -L \"$launch\" ] && [ ! -L \"$stage/WeltInstallerHelper.jar\" ] && " +
-        "h=$(" + Hash + " \"$stage/WeltInstallerHelper.jar\") && set -- $h && [ \"$1\" = " + Q(helperHash) + " ] && " +
-        "h=$(" + Hash + " \"$launch\") && set -- $h && [ \"$1\" = " + Q(launchHash) + " ] ) && " +
-        "sh " + Q(stage + "/" + script) + " || echo 'WELT_STAGE_PRESERVED run'";
+        "h=$(" + Hash + " \"$stage/WeltInstallerHelper.jar\") && set -- $h && [ \"$1\" = " + Quote(helperHash) + " ] && " +
+        "h=$(" + Hash + " \"$launch\") && set -- $h && [ \"$1\" = " + Quote(launchHash) + " ] ) && " +
+        "sh " + Quote(stage + "/" + script) + " || echo 'WELT_STAGE_PRESERVED run'";
 }

@@ -18,24 +18,24 @@ public static class RecoveryService
         directory = Path.GetFullPath(directory); Bundle.RejectLinks(directory);
         var path = Local(directory, "restore.json");
         if (new FileInfo(path).Length > 2 * 1048576L) throw new IOException("Параметры возврата слишком велики.");
-        var c = JsonSerializer.Deserialize<RecoveryConfiguration>(File.ReadAllText(path));
-        if (c is null || c.schemaVersion != 1 || c.platform != "macos" || c.device is null || c.files is null || c.bootstrapHashes is null || c.files.Count == 0 || c.files.Count > 5000) throw new IOException("Неизвестный формат комплекта возврата.");
-        c.device.RequireComplete(); AdbTransport.SelectionCsv(c.selected);
-        var ip = c.hostSerial ?? ""; if (!ip.EndsWith(":5555", StringComparison.Ordinal) || AdbTransport.ValidateIp(ip[..^5]) + ":5555" != ip) throw new IOException("Неверный адрес в копии.");
-        if (!Regex.IsMatch(c.originalStage ?? "", "^/data/local/tmp/welt-installer-[A-Za-z0-9-]+$") || !HashValue(c.archiveSha256) || !HashValue(c.restoreSha256) || c.largestMutationBytes < 0) throw new IOException("Неверные параметры возврата.");
-        if (Bundle.HashFile(Local(directory, "backup.tar")) != c.archiveSha256 || Bundle.HashFile(Local(directory, "restore.sh")) != c.restoreSha256) throw new IOException("Архив или сценарий возврата повреждены.");
+        var config = JsonSerializer.Deserialize<RecoveryConfiguration>(File.ReadAllText(path));
+        if (config is null || config.schemaVersion != 1 || config.platform != "macos" || config.device is null || config.files is null || config.bootstrapHashes is null || config.files.Count == 0 || config.files.Count > 5000) throw new IOException("Неизвестный формат комплекта возврата.");
+        config.device.RequireComplete(); AdbTransport.SelectionCsv(config.selected);
+        var ip = config.hostSerial ?? ""; if (!ip.EndsWith(":5555", StringComparison.Ordinal) || AdbTransport.ValidateIp(ip[..^5]) + ":5555" != ip) throw new IOException("Неверный адрес в копии.");
+        if (!Regex.IsMatch(config.originalStage ?? "", "^/data/local/tmp/welt-installer-[A-Za-z0-9-]+$") || !HashValue(config.archiveSha256) || !HashValue(config.restoreSha256) || config.largestMutationBytes < 0) throw new IOException("Неверные параметры возврата.");
+        if (Bundle.HashFile(Local(directory, "backup.tar")) != config.archiveSha256 || Bundle.HashFile(Local(directory, "restore.sh")) != config.restoreSha256) throw new IOException("Архив или сценарий возврата повреждены.");
         ValidateArchive(Local(directory, "backup.tar"));
         var names = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var item in c.files)
+        foreach (var item in config.files)
         {
             if (item is null || !Regex.IsMatch(item.file ?? "", "^[A-Za-z0-9_./-]+$") || !names.Add(item.file) || !HashValue(item.sha256)) throw new IOException("Неверный список файлов tools.");
             if (Bundle.HashFile(Local(Path.Combine(directory, "tools"), item.file)) != item.sha256) throw new IOException("Повреждён файл возврата: " + item.file);
         }
-        if (!names.Contains("adb") || !names.Contains("WeltInstallerHelper.jar") || !names.Contains(c.cliExecutable ?? "") || c.cliExecutable.Contains('/') || c.cliExecutable.Contains('\\')) throw new IOException("Неполный автономный комплект возврата.");
-        if (!c.bootstrapHashes.ContainsKey("WeltInstallerHelper.jar") || !c.bootstrapHashes.ContainsKey("scripts/lib.sh")) throw new IOException("Нет проверяемого runtime возврата.");
-        foreach (var pair in c.bootstrapHashes)
+        if (!names.Contains("adb") || !names.Contains("WeltInstallerHelper.jar") || !names.Contains(config.cliExecutable ?? "") || config.cliExecutable.Contains('/') || config.cliExecutable.Contains('\\')) throw new IOException("Неполный автономный комплект возврата.");
+        if (!config.bootstrapHashes.ContainsKey("WeltInstallerHelper.jar") || !config.bootstrapHashes.ContainsKey("scripts/lib.sh")) throw new IOException("Нет проверяемого runtime возврата.");
+        foreach (var pair in config.bootstrapHashes)
             if ((pair.Key != "WeltInstallerHelper.jar" && !pair.Key.StartsWith("scripts/", StringComparison.Ordinal)) || !Regex.IsMatch(pair.Key, "^[A-Za-z0-9_./-]+$") || pair.Key.Split('/').Any(part => part is "" or "." or "..") || !HashValue(pair.Value)) throw new IOException("Неверный путь runtime возврата.");
-        return c;
+        return config;
     }
     internal static void ValidateArchive(string path)
     {
@@ -60,56 +60,56 @@ public static class RecoveryService
     }
     public static InstallResult Restore(string directory, string ip, Action<string> logger, Action<int, int, string> progress)
     {
-        void L(string message) { SessionLog.WriteDiagnostic(message); logger?.Invoke(message); }
-        void L2(string description, Exception? error) { SessionLog.WriteDiagnostic(description + error); logger?.Invoke(description + ProcessFailure.Summary(error)); }
+        void Log(string message) { SessionLog.WriteDiagnostic(message); logger?.Invoke(message); }
+        void LogFailure(string description, Exception? error) { SessionLog.WriteDiagnostic(description + error); logger?.Invoke(description + ProcessFailure.Summary(error)); }
         SessionLog.Initialize(null); int index = 0;
-        void P(string message) { index++; progress?.Invoke(index, 7, message); L("Возврат " + index + "/7: " + message); }
-        directory = Path.GetFullPath(directory); P("Проверка локальной копии");
-        var c = Validate(directory); var host = AdbTransport.ValidateIp(string.IsNullOrWhiteSpace(ip) ? c.hostSerial![..^5] : ip);
+        void Next(string message) { index++; progress?.Invoke(index, 7, message); Log("Возврат " + index + "/7: " + message); }
+        directory = Path.GetFullPath(directory); Next("Проверка локальной копии");
+        var config = Validate(directory); var host = AdbTransport.ValidateIp(string.IsNullOrWhiteSpace(ip) ? config.hostSerial![..^5] : ip);
         var readbackDirectory = Path.Combine(SessionLog.DirectoryPath, "restore-check-" + Guid.NewGuid().ToString("N"));
         Bundle.SafeDirectory(readbackDirectory);
         using var bundle = Bundle.ForRecoveryTools(Path.Combine(directory, "tools"));
-        using var adb = new AdbTransport(bundle, L, SessionLog.WriteDiagnostic);
-        var stage = c.originalStage!; var helper = stage + "/backups/runtime/WeltInstallerHelper.jar";
+        using var adb = new AdbTransport(bundle, Log, SessionLog.WriteDiagnostic);
+        var stage = config.originalStage!; var helper = stage + "/backups/runtime/WeltInstallerHelper.jar";
         bool uploaded = false;
         try
         {
-            P("Подключение и проверка ГУ"); L(adb.Connect(host)); c.device!.RequireComplete(); VerifyDevice();
+            Next("Подключение и проверка ГУ"); Log(adb.Connect(host)); config.device!.RequireComplete(); VerifyDevice();
             adb.EnsureRoot();
-            P("Проверка сохранённого каталога ГУ");
-            string status = adb.Shell("if [ -L " + q(stage) + " ]; then echo CORRUPT; elif [ ! -e " + q(stage) + " ]; then echo MISSING; elif [ -d " + q(stage + "/backups/runtime") + " ] && [ ! -L " + q(stage + "/backups") + " ] && [ ! -L " + q(stage + "/backups/runtime") + " ] && [ -f " + q(stage + "/backups/complete") + " ] && [ -f " + q(stage + "/backups/restore.sh") + " ]; then echo EXISTS; else echo CORRUPT; fi", 15000).Trim();
+            Next("Проверка сохранённого каталога ГУ");
+            string status = adb.Shell("if [ -L " + Quote(stage) + " ]; then echo CORRUPT; elif [ ! -e " + Quote(stage) + " ]; then echo MISSING; elif [ -d " + Quote(stage + "/backups/runtime") + " ] && [ ! -L " + Quote(stage + "/backups") + " ] && [ ! -L " + Quote(stage + "/backups/runtime") + " ] && [ -f " + Quote(stage + "/backups/complete") + " ] && [ -f " + Quote(stage + "/backups/restore.sh") + " ]; then echo EXISTS; else echo CORRUPT; fi", 15000).Trim();
             if (status == "CORRUPT") throw new IOException("Каталог возврата ГУ повреждён. Автоматическая подмена запрещена.");
             if (status == "EXISTS") VerifyRuntime();
             else if (status == "MISSING")
             {
                 stage = "/data/local/tmp/welt-installer-" + Guid.NewGuid().ToString("N"); helper = stage + "/WeltInstallerHelper.jar";
-                adb.Shell("umask 077; mkdir " + q(stage) + " && mkdir " + q(stage + "/backups"), 15000);
+                adb.Shell("umask 077; mkdir " + Quote(stage) + " && mkdir " + Quote(stage + "/backups"), 15000);
                 Upload(bundle.FilePath("WeltInstallerHelper.jar"), helper, true);
-                long available = long.Parse(Hardware("space", "/data"), System.Globalization.CultureInfo.InvariantCulture);
+                long available = long.Parse(RunHelper("space", "/data"), System.Globalization.CultureInfo.InvariantCulture);
                 string archive = Local(directory, "backup.tar");
-                long archiveBytes = new FileInfo(archive).Length, required = RequiredData(archiveBytes, c.largestMutationBytes);
-                L("RECOVERY SPACE /data available=" + available + " required=" + required);
+                long archiveBytes = new FileInfo(archive).Length, required = RequiredData(archiveBytes, config.largestMutationBytes);
+                Log("RECOVERY SPACE /data available=" + available + " required=" + required);
                 if (available < required) throw new IOException("Недостаточно места на ГУ для безопасного возврата. Архив не передавался.");
-                P("Передача и проверка локального архива"); string remoteArchive = stage + "/restore-upload.tar";
+                Next("Передача и проверка локального архива"); string remoteArchive = stage + "/restore-upload.tar";
                 Upload(archive, remoteArchive, false); uploaded = true;
-                if (RemoteHash(remoteArchive) != c.archiveSha256) throw new IOException("SHA-256 архива на ГУ не совпал.");
-                adb.Shell("cd " + q(stage + "/backups") + " && tar -xf " + q(remoteArchive), 300000); VerifyRuntime(); adb.Shell("rm -f " + q(remoteArchive), 15000); uploaded = false;
+                if (RemoteHash(remoteArchive) != config.archiveSha256) throw new IOException("SHA-256 архива на ГУ не совпал.");
+                adb.Shell("cd " + Quote(stage + "/backups") + " && tar -xf " + Quote(remoteArchive), 300000); VerifyRuntime(); adb.Shell("rm -f " + Quote(remoteArchive), 15000); uploaded = false;
                 helper = stage + "/backups/runtime/WeltInstallerHelper.jar";
             }
             else throw new IOException("Неоднозначное состояние каталога возврата.");
-            P("Возврат сохранённых файлов и настроек"); VerifyDevice(); string remoteScript = stage + "/backups/restore.sh";
-            string output = adb.Shell("sh " + q(remoteScript), 300000); L(output);
+            Next("Возврат сохранённых файлов и настроек"); VerifyDevice(); string remoteScript = stage + "/backups/restore.sh";
+            string output = adb.Shell("sh " + Quote(remoteScript), 300000); Log(output);
             if (RebootSafety.IsBlocked(output)) RebootSafety.RequireSafe(output);
             if (!Regex.IsMatch(output, "(?m)^WELT_OK_RESTORE\\r?$")) throw new IOException("Сценарий не подтвердил завершение возврата.");
             bool manual = output.Contains("WELT_ADB_RESTORE_BOOTSTRAP_REQUIRED");
             if (manual)
             {
                 RebootSafety.RequireSafe(adb.Shell(RebootSafety.Command(stage), 30000));
-                L("Файлы возвращены. Перезагрузите ГУ вручную; для следующего подключения может понадобиться подготовленная флешка.");
+                Log("Файлы возвращены. Перезагрузите ГУ вручную; для следующего подключения может понадобиться подготовленная флешка.");
             }
             else if (output.Contains("WELT_REBOOT_REQUIRED"))
             {
-                P("Перезагрузка и проверка новой загрузки"); RebootSafety.RequireSafe(adb.Shell(RebootSafety.Command(stage), 30000));
+                Next("Перезагрузка и проверка новой загрузки"); RebootSafety.RequireSafe(adb.Shell(RebootSafety.Command(stage), 30000));
                 string oldBoot = adb.Shell("cat /proc/sys/kernel/random/boot_id", 10000).Trim(); if (!Regex.IsMatch(oldBoot, "^[a-fA-F0-9-]{36}$")) throw new IOException("Не найден идентификатор загрузки.");
                 try { adb.Device(["reboot"], 15000); } catch (IOException) { }
                 Thread.Sleep(10000); var deadline = DateTime.UtcNow.AddMinutes(3); bool booted = false;
@@ -129,32 +129,32 @@ public static class RecoveryService
                 VerifyDevice(); adb.EnsureRoot();
                 if (File.ReadAllText(Local(directory, "restore.sh")).Contains(RebootSafety.CleanupFeature))
                 {
-                    var cleanup = adb.Shell("sh " + q(remoteScript) + " postboot-cleanup", 300000); L(cleanup);
+                    var cleanup = adb.Shell("sh " + Quote(remoteScript) + " postboot-cleanup", 300000); Log(cleanup);
                     if (!Regex.IsMatch(cleanup, "(?m)^WELT_OK_POSTBOOT_CLEANUP\\r?$")) throw new IOException("Очистка после возврата не подтверждена.");
                 }
                 RebootSafety.RequireSafe(adb.Shell(RebootSafety.Command(stage), 30000));
             }
-            P("Сохранённое состояние возвращено");
+            Next("Сохранённое состояние возвращено");
             return new InstallResult { BackupDirectory = directory, ActionRequired = manual, ManualRebootRequired = manual };
         }
         catch (Exception exception)
         {
-            SessionLog.WriteDiagnostic("RESTORE FAILED: " + exception); L("Рабочий каталог ГУ сохранён: " + stage + (uploaded ? "; переданный архив сохранён" : ""));
+            SessionLog.WriteDiagnostic("RESTORE FAILED: " + exception); Log("Рабочий каталог ГУ сохранён: " + stage + (uploaded ? "; переданный архив сохранён" : ""));
             throw;
         }
-        finally { try { Bundle.RejectLinks(readbackDirectory); if (!Directory.EnumerateFileSystemEntries(readbackDirectory).Any()) Directory.Delete(readbackDirectory, false); } catch (Exception e) { L2("", e); } }
-        void VerifyDevice() { adb.VerifyIdentity(); if (!c.device!.SameAs(adb.Identity)) throw new IOException("Копия относится к другой ГУ или прошивке."); }
-        string Hardware(string operation, string argument) => adb.Shell("CLASSPATH=" + q(helper) + " app_process / WeltInstallerHelper " + operation + " " + q(argument), operation == "hash" ? 300000 : 30000).Trim();
+        finally { try { Bundle.RejectLinks(readbackDirectory); if (!Directory.EnumerateFileSystemEntries(readbackDirectory).Any()) Directory.Delete(readbackDirectory, false); } catch (Exception e) { LogFailure("", e); } }
+        void VerifyDevice() { adb.VerifyIdentity(); if (!config.device!.SameAs(adb.Identity)) throw new IOException("Копия относится к другой ГУ или прошивке."); }
+        string RunHelper(string operation, string argument) => adb.Shell("CLASSPATH=" + Quote(helper) + " app_process / WeltInstallerHelper " + operation + " " + Quote(argument), operation == "hash" ? 300000 : 30000).Trim();
         string RemoteHash(string path)
         {
-            string hash = Hardware("hash", path).Split(' ', '\t', '\n', '\r')[0];
+            string hash = RunHelper("hash", path).Split(' ', '\t', '\n', '\r')[0];
             if (!HashValue(hash)) throw new IOException("Служба возврата не вернула SHA-256.");
             return hash;
         }
         void VerifyRemote(string remote, string expected)
         {
             string copy = Path.Combine(readbackDirectory, Guid.NewGuid().ToString("N"));
-            try { adb.Shell("[ -f " + q(remote) + " ] && [ ! -L " + q(remote) + " ]", 10000); adb.Device(["pull", remote, copy], 120000); if (Bundle.HashFile(copy) != expected) throw new IOException("Удалённый runtime возврата повреждён: " + remote); }
+            try { adb.Shell("[ -f " + Quote(remote) + " ] && [ ! -L " + Quote(remote) + " ]", 10000); adb.Device(["pull", remote, copy], 120000); if (Bundle.HashFile(copy) != expected) throw new IOException("Удалённый runtime возврата повреждён: " + remote); }
             finally { adb.RemoveLocalTransferPart(copy); }
         }
         void Upload(string local, string remote, bool bootstrap)
@@ -168,26 +168,26 @@ public static class RecoveryService
                     VerifyDevice(); adb.Device(["push", local, temporary], 300000);
                     if (bootstrap) VerifyRemote(temporary, expected);
                     else if (RemoteHash(temporary) != expected) throw new IOException("Переданный файл возврата повреждён.");
-                    adb.Shell("mv -f " + q(temporary) + " " + q(remote), 30000); committed = true; break;
+                    adb.Shell("mv -f " + Quote(temporary) + " " + Quote(remote), 30000); committed = true; break;
                 }
                 catch (Exception transferFailure) when (attempt < 3)
                 {
-                    L2("", transferFailure);
+                    LogFailure("", transferFailure);
                     preserveTemporary = false;
                     try { adb.PrepareRecovery(); VerifyDevice(); }
                     catch (Exception recovery) { throw new IOException("Не удалось восстановить связь после сбоя передачи возврата. " + ProcessFailure.Summary(transferFailure) + ". " + ProcessFailure.Summary(recovery), new AggregateException(transferFailure, recovery)); }
                     preserveTemporary = true;
                 }
-                finally { if (!committed && preserveTemporary) try { VerifyDevice(); adb.Shell("rm -f " + q(temporary), 10000); } catch (Exception e) { L2("", e); } }
+                finally { if (!committed && preserveTemporary) try { VerifyDevice(); adb.Shell("rm -f " + Quote(temporary), 10000); } catch (Exception e) { LogFailure("", e); } }
             }
         }
         void VerifyRuntime()
         {
-            VerifyRemote(stage + "/backups/restore.sh", c.restoreSha256);
-            foreach (var item in c.bootstrapHashes!) VerifyRemote(stage + "/backups/runtime/" + item.Key, item.Value);
+            VerifyRemote(stage + "/backups/restore.sh", config.restoreSha256);
+            foreach (var item in config.bootstrapHashes!) VerifyRemote(stage + "/backups/runtime/" + item.Key, item.Value);
         }
     }
-    internal static string q(string value) => AdbTransport.ShellQuote(value);
+    internal static string Quote(string value) => AdbTransport.ShellQuote(value);
 }
 
 public sealed class RecoveryFile

@@ -172,7 +172,7 @@ public static class ComponentAudit
         var remote = "/data/local/tmp/welt-audit-" + Guid.NewGuid().ToString("N");
         var local = Path.Combine(Path.GetTempPath(), "welt-audit-" + Guid.NewGuid().ToString("N"));
         var uploaded = new List<string>();
-        bool contractPublished = false;
+        bool remoteCreated = false;
         bool verified = false;
         int total = ComponentNames.OptionalIds.Length;
         try
@@ -185,7 +185,7 @@ public static class ComponentAudit
             // owner-only.
             adb.Shell("umask 077; mkdir " + AdbTransport.ShellQuote(remote) +
                 " && mkdir " + AdbTransport.ShellQuote(remote + "/scripts"), 15000);
-            contractPublished = true;
+            remoteCreated = true;
             // The helper jar goes first because every later file is hashed on the unit through it.
             var source = new List<string> { "WeltInstallerHelper.jar" };
             source.AddRange(bundle.Manifest.files.Where(item => item.file.StartsWith("scripts/", StringComparison.Ordinal)).Select(item => item.file));
@@ -244,13 +244,13 @@ public static class ComponentAudit
         }
         finally
         {
-            if (contractPublished)
+            if (remoteCreated)
                 try
                 {
                     progress?.Invoke(verified ? total : 0, total, "Очистка временных файлов проверки");
                     // Never remove recursively based on any audit output or
                     // carService path. Delete only the exact uploaded files
-                    // and then the unique empty audit contract directories.
+                    // and then the unique empty audit directories.
                     var exactFiles = string.Join(" ", uploaded.Concat(new[] { remote + "/last-check.txt" })
                         .Select(AdbTransport.ShellQuote));
                     // rmdir removes only empty directories, so any leftover unlisted file keeps

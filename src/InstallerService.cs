@@ -153,21 +153,21 @@ public sealed class InstallerService : IDisposable
     /// </summary>
     string? RunStep(string id,bool checkApplications,string? value=null)
     {
-        string identity=Transport.Step(id,value);
+        string output=Transport.Step(id,value);
         // my-apps output is only checked for attention. The reboot markers are not examined for
         // it.
-        if(id=="my-apps"){actionRequired|=UsbInstallFiles.MyAppsNeedsAttention(identity);return identity;}
-        if(RebootSafety.IsBlocked(identity))RebootSafety.RequireSafe(identity);
+        if(id=="my-apps"){actionRequired|=UsbInstallFiles.MyAppsNeedsAttention(output);return output;}
+        if(RebootSafety.IsBlocked(output))RebootSafety.RequireSafe(output);
         // When the bootstrap must be restored, the reboot is left to the user instead of being
         // automatic.
-        if(identity.Contains("WELT_ADB_RESTORE_BOOTSTRAP_REQUIRED"))
+        if(output.Contains("WELT_ADB_RESTORE_BOOTSTRAP_REQUIRED"))
         {
             RebootSafety.RequireSafe(Transport.Shell(RebootSafety.Command(Transport.Stage),30_000));
             manualBoot=true;actionRequired=true;Log("Файлы автозапуска ADB возвращены. Перезагрузите ГУ вручную; для дальнейшего подключения может понадобиться флешка.");
         }
-        else if(identity.Contains("WELT_REBOOT_REQUIRED")) Transport.RebootAndWait(checkApplications);
-        if(identity.Contains("WELT_ACTION_REQUIRED"))actionRequired=true;
-        Log("Шаг завершён: "+ComponentNames.Get(id)); return identity;
+        else if(output.Contains("WELT_REBOOT_REQUIRED")) Transport.RebootAndWait(checkApplications);
+        if(output.Contains("WELT_ACTION_REQUIRED"))actionRequired=true;
+        Log("Шаг завершён: "+ComponentNames.Get(id)); return output;
     }
     public InstallResult Restore(string directory,string ip)=>RecoveryService.Restore(directory,ip,Log,progress);
     public void Dispose()=>Transport.Dispose();

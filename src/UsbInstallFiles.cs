@@ -108,7 +108,7 @@ internal static class UsbInstallFiles
         string target = Path.Combine(directory, item.file);
         // Only remove the temporary file if this attempt created it.
         string temporary = Path.Combine(directory, ".welt-" + Guid.NewGuid().ToString("N") + ".tmp");
-        bool publish = false;
+        bool removeTemporary = false;
         try
         {
             recheckVolume();
@@ -119,7 +119,7 @@ internal static class UsbInstallFiles
             {
                 // Set only after CreateNew succeeded, so cleanup never deletes a pre-existing
                 // file.
-                publish = true;
+                removeTemporary = true;
                 input.CopyTo(output);
                 // Flushes through to the stick before the copy is re-read for verification.
                 output.Flush(true);
@@ -132,7 +132,7 @@ internal static class UsbInstallFiles
                 throw new IOException("Не совпала контрольная сумма на флешке: " + item.file);
             Publish(temporary, target);
             // After the move the temporary name no longer exists, so cleanup is skipped.
-            publish = false;
+            removeTemporary = false;
             // The moved file is hashed again, so a target that differs after the replace is still
             // reported.
             if (!HashMatches(target, item.sha256))
@@ -141,7 +141,7 @@ internal static class UsbInstallFiles
         }
         finally
         {
-            if (publish)
+            if (removeTemporary)
                 try
                 {
                     // Revalidate the exact temporary entry before deleting it.

@@ -958,7 +958,7 @@ public sealed class AdbTransport : IDisposable
                 launchHash, earlyRequired["WeltInstallerHelper.jar"]), 300000);
             log(output);
             // Success needs exactly one REMOVED line and no PRESERVED line.
-            if (System.Text.RegularExpressions.Regex.Matches(output,
+            if (Regex.Matches(output,
                     @"(?m)^WELT_EARLY_STAGE_REMOVED\r?$").Count != 1 ||
                 Regex.IsMatch(output, @"(?m)^WELT_STAGE_PRESERVED\b"))
                 return false;

@@ -77,7 +77,7 @@ public sealed class Bundle : IDisposable
             SafeDirectory(Root);
             // The marker holds this instance's random owner token. Dispose checks it before
             // deleting anything.
-            WritePrivate(Path.Combine(Root, ".welt-owner"), System.Text.Encoding.ASCII.GetBytes(owner));
+            WritePrivate(Path.Combine(Root, ".welt-owner"), Encoding.ASCII.GetBytes(owner));
             ownsRoot = true;
             // Hashing left the stream at its end.
             payload.Position = 0;

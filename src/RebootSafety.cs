@@ -30,11 +30,11 @@ public static class RebootSafety
     public static bool IsBlocked(string? result)
     {
         if (HasMarkerLine(result, BlockedMarker)) return true;
-        return result != null && result.StartsWith("ADB: ", System.StringComparison.Ordinal)
+        return result != null && result.StartsWith("ADB: ", StringComparison.Ordinal)
             && HasMarkerLine(result[5..], BlockedMarker);
     }
 
-    public static bool IsBlockedFailure(System.Exception? error)
+    public static bool IsBlockedFailure(Exception? error)
     {
         // Walks at most 32 inner exceptions so that a cyclic or very deep chain still ends.
         for (int depth = 0; error != null && depth < 32; depth++, error = error.InnerException)
@@ -74,8 +74,8 @@ public static class RebootSafety
         {
             // Checked before the prefix test because this line also starts with WELT_ROOTFS_.
             if (raw == RootfsRequired) { required++; continue; }
-            bool rootfsLine = raw.StartsWith("WELT_ROOTFS_", System.StringComparison.Ordinal);
-            bool systemLine = raw.StartsWith("WELT_SYSTEM_RO", System.StringComparison.Ordinal);
+            bool rootfsLine = raw.StartsWith("WELT_ROOTFS_", StringComparison.Ordinal);
+            bool systemLine = raw.StartsWith("WELT_SYSTEM_RO", StringComparison.Ordinal);
             if (!rootfsLine && !systemLine) continue;
             bool matched = false;
             for (int i = 0; i < Namespaces.Length; i++)

@@ -1,14 +1,9 @@
 using System.IO.Compression;
-using System.Net.Sockets;
-using System.Formats.Tar;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using System.Diagnostics.CodeAnalysis;
 
 namespace WeltInstaller;
 

@@ -1,6 +1,3 @@
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;

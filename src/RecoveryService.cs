@@ -3,7 +3,6 @@ namespace WeltInstaller;
 using System.Formats.Tar;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 public static class RecoveryService

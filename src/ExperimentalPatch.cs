@@ -23,8 +23,8 @@ namespace WeltInstaller {
                 // MiB, and everything else up to 64 KiB. This includes the index, so an index over
                 // 64 KiB is rejected.
                 long limit = name == "experimental/reserved.patch.bin" && kind == "recovery" ? 14680064L
-                    : name.EndsWith(".img", StringComparison.Ordinal) ? 64L * 1024L * 1024L
-                    : name.EndsWith(".bin", StringComparison.Ordinal) ? 2L * 1024L * 1024L : 64L * 1024L;
+                    : name.EndsWith(".img", StringComparison.Ordinal) ? 64 * MiB
+                    : name.EndsWith(".bin", StringComparison.Ordinal) ? 2 * MiB : 64L * 1024L;
                 // NumberStyles.None rejects signs, spaces and separators. A zero size is invalid,
                 // and a hash must be exactly 64 lowercase hex digits.
                 if (!Int64.TryParse(size, NumberStyles.None, CultureInfo.InvariantCulture, out Size) || Size <= 0 || Size > limit || !Sha256.IsMatch(hash))
